@@ -49,19 +49,4 @@ namespace ObreTec
     public record ScreenAnchorEvent([property: JsonPropertyName("type")] string Type, [property: JsonPropertyName("bottomFree")] bool BottomFree);
     public record AudioFrameEvent([property: JsonPropertyName("type")] string Type, [property: JsonPropertyName("source")] string Source, [property: JsonPropertyName("pcm")] string Pcm);
     public record LogEvent([property: JsonPropertyName("type")] string Type, [property: JsonPropertyName("level")] string Level, [property: JsonPropertyName("message")] string Message);
-
-    [JsonSerializable(typeof(HelperRequest))]
-    [JsonSerializable(typeof(ReadyEvent))]
-    [JsonSerializable(typeof(AccessibilityStatusEvent))]
-    [JsonSerializable(typeof(GestureEvent))]
-    [JsonSerializable(typeof(KeyCapturedEvent))]
-    [JsonSerializable(typeof(ContextEvent))]
-    [JsonSerializable(typeof(EditObservationEvent))]
-    [JsonSerializable(typeof(PasteOutcomeEvent))]
-    [JsonSerializable(typeof(UserPasteEvent))]
-    [JsonSerializable(typeof(ScreenAnchorEvent))]
-    [JsonSerializable(typeof(AudioFrameEvent))]
-    [JsonSerializable(typeof(LogEvent))]
-    [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
-    internal partial class JsonCtx : JsonSerializerContext { }
 }
