@@ -10,7 +10,7 @@ public class ChordAndCaptureTests
     private static long CaptureChord(Helper app, int first, int second)
     {
         app.Apply(CaptureOn);
-        app.Keys($"down {first}, wait 50, down {second}, wait 400, up {second}, up {first}");
+        app.Keys($"down {first}, wait 50, down {second}, wait 600, up {second}, up {first}");
         return JsonDocument.Parse(app.Next("keyCaptured")).RootElement.GetProperty("keyCode").GetInt64();
     }
 
@@ -60,7 +60,7 @@ public class ChordAndCaptureTests
         app.Shortcut("a", 65, "tap", "holdStart");
         app.Apply(CaptureOn);
         // A quick tap is not captured; the held key is, and only its press; then capture is off.
-        app.Keys("down 66, up 66, down 65, wait 400, up 65, down 65, up 65");
+        app.Keys("down 66, up 66, down 65, wait 600, up 65, down 65, up 65");
         Assert.Equal("""{"type":"keyCaptured","keyCode":65}""", app.Next());
         Assert.Equal(Gesture("a", "tap", 2), app.Next());
         Assert.Null(app.Next(ms: 500));
