@@ -248,11 +248,13 @@ internal sealed class GestureEngine
         return held;
     }
 
-    // Sent from a pool thread.
-    private static void EmitChordKeys(string id, uint[] down) => _ = Task.Run(() =>
+    // Sent from a pool thread, each after the one before, so the last report is the set held now.
+    private static Task _chordKeysSent = Task.CompletedTask;
+
+    private static void EmitChordKeys(string id, uint[] down) => _chordKeysSent = _chordKeysSent.ContinueWith(_ =>
         IPC.Send(
             new ChordKeysEvent("chordKeys", id, down.Select(v => (int)v).ToArray()),
-            JsonCtx.Default.ChordKeysEvent));
+            JsonCtx.Default.ChordKeysEvent), TaskScheduler.Default);
 
     public void OnKeyUp(uint vk, bool injected = false)
     {
