@@ -18,20 +18,16 @@ internal sealed class ContextService
         // arrived.
         string app = GetForegroundAppName();
 
-        string result = "ok";
-        string selected = null;
-        string text = null;
+        string reason = "ok";
 
-        (string s, string t) = UIA.GetContext(maxChars);
+        (string before, string after) = UIA.GetContext(maxChars);
         // Only both being null counts as "noCursor"; a single null is still sent with "ok".
-        if (s == null && t == null)
-            result = "noCursor";
-        else
-            (selected, text) = (s, t);
+        if (before == null && after == null)
+            reason = "noCursor";
 
         IPC.Send(
             new ContextEvent(
-                "context", requestId, selected, text, app, result),
+                "context", requestId, before, after, app, reason),
             JsonCtx.Default.ContextEvent);
     }
 
