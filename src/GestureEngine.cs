@@ -356,7 +356,7 @@ internal sealed class GestureEngine
             // Events without their own index take a fresh one.
             idx = index ?? ++_pressIndex;
         }
-        IPC.Send(new GestureEvent("gesture", id, gesture, index ?? idx),
+        IPC.Send(new GestureEvent("gesture", id, gesture, idx),
             JsonCtx.Default.GestureEvent);
     }
 
