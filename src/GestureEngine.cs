@@ -170,8 +170,8 @@ internal sealed class GestureEngine
     private uint OnChordKeyDown(uint generic)
     {
         uint completed = 0;
-        bool fromMenu = false;
-        List<(string, uint[])> held = [];
+        bool needMask = false;
+        List<(string, uint[])> reports = [];
         lock (_state)
         {
             foreach (uint vk in _byVk.Keys)
@@ -201,22 +201,22 @@ internal sealed class GestureEngine
 
                 // An unchanged set, as on auto-repeat, is not reported again.
                 if (changed)
-                    held.Add((_byVk[vk].Id, [.. downs]));
+                    reports.Add((_byVk[vk].Id, [.. downs]));
 
                 if (!downs.Contains(m1) || !downs.Contains(m2))
                     continue;
 
                 // Requiring a change keeps auto-repeat of a held Win part from resending the mask.
-                fromMenu |= changed && (m1 == 91 || m2 == 91);
+                needMask |= changed && (m1 == 91 || m2 == 91);
                 completed = vk;
             }
         }
 
         // Mask and events go out after leaving the lock.
-        if (fromMenu)
+        if (needMask)
             StartMenuMask.Send();
 
-        foreach ((string id, uint[] down) in held)
+        foreach ((string id, uint[] down) in reports)
             EmitChordKeys(id, down);
 
         return completed;
@@ -225,14 +225,14 @@ internal sealed class GestureEngine
     private uint OnChordKeyUp(uint generic)
     {
         uint held = 0;
-        List<(string, uint[])> down = [];
+        List<(string, uint[])> reports = [];
         lock (_state)
         {
             foreach ((uint vk, List<uint> downs) in _chordDown)
             {
                 if (!downs.Remove(generic))
                     continue;
-                down.Add((_byVk.TryGetValue(vk, out Shortcut s) ? s.Id : "", [.. downs]));
+                reports.Add((_byVk.TryGetValue(vk, out Shortcut s) ? s.Id : "", [.. downs]));
                 // If a chord shortcut is held, releasing either part is treated as releasing the
                 // chord.
                 if (_heldKeys.ContainsKey(vk))
@@ -241,9 +241,9 @@ internal sealed class GestureEngine
         }
 
         // Chords no longer registered are not reported.
-        foreach ((string id, uint[] down0) in down)
+        foreach ((string id, uint[] down) in reports)
             if (id.Length > 0)
-                EmitChordKeys(id, down0);
+                EmitChordKeys(id, down);
 
         return held;
     }
@@ -286,8 +286,8 @@ internal sealed class GestureEngine
                 // Another key was pressed while this shortcut was down, so
                 // this press must leave no trace the frontend could mistake
                 // for a gesture.
-                if (_pendingHold.Remove(id, out CancellationTokenSource c0))
-                    c0.Cancel();
+                if (_pendingHold.Remove(id, out CancellationTokenSource cts))
+                    cts.Cancel();
                 _holdFired.Remove(id);
                 return;
             }
